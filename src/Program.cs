@@ -219,7 +219,7 @@ namespace VncLauncher
         static Process StartVncClient(string vncArgs, bool autoClose)
         {
             string args = (autoClose ? "-autocloseerrordialog " : "") + vncArgs;
-            string vncuri = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().CodeBase), "vncviewer.exe");
+            string vncuri = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "vncviewer.exe");
             Log.Info("Starting " + vncuri + " " + args);
             return Process.Start(new ProcessStartInfo(vncuri, args));
         }

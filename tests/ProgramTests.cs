@@ -1,22 +1,85 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VncLauncher.Tests
 {
     // All tests stay in this one class, so that no two runs of the program overlap.
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string LogFile = Path.Combine(Folder, "VncLauncher.log");
 
+        // A VNC server (or repeater) that takes connections, and a port where nothing listens.
+        readonly TcpListener vnc = new TcpListener(IPAddress.Loopback, 0);
+        readonly string closed = "127.0.0.1::" + FreePort();
+
+        string VncServer => "127.0.0.1:" + ((IPEndPoint)vnc.LocalEndpoint).Port;
+        string VncDirect => VncServer.Replace(":", "::");
+
+        public ProgramTests()
+        {
+            vnc.Start();
+        }
+
+        public void Dispose()
+        {
+            vnc.Stop();
+        }
+
         class Result
         {
             public int ExitCode;
-            public string Output;
             public string Log;
+            public string[] ViewerCalls;
+        }
+
+        // Answers every request with one status and records its method and session cookies.
+        class SessionServer : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly List<string> Requests = new List<string>();
+            public readonly string Url = "http://127.0.0.1:" + FreePort() + "/";
+
+            public SessionServer(HttpStatusCode status)
+            {
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        var cookies = context.Request.Cookies;
+                        lock (Requests)
+                        {
+                            Requests.Add(context.Request.HttpMethod + " " + cookies[".ASPXAUTH"]?.Value + " " + cookies["ASP.NET_SessionId"]?.Value);
+                        }
+                        context.Response.StatusCode = (int)status;
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         // Starts the built program as its users do, and returns what this run added to the log.
@@ -31,26 +94,89 @@ namespace VncLauncher.Tests
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var p = Process.Start(info))
+            using (var log = new FileStream(LogFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                using (var log = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                log.Seek(logStart, SeekOrigin.Begin);
+                return new Result
                 {
-                    log.Seek(logStart, SeekOrigin.Begin);
-                    return new Result { ExitCode = p.ExitCode, Output = output, Log = new StreamReader(log).ReadToEnd() };
-                }
+                    ExitCode = p.ExitCode,
+                    Log = new StreamReader(log).ReadToEnd(),
+                    ViewerCalls = output.Split('\n').Where(l => l.StartsWith("vncviewer ")).Select(l => l.TrimEnd('\r')).ToArray(),
+                };
             }
+        }
+
+        static string Link(string text)
+        {
+            return WebUtility.UrlEncode(text);
         }
 
         [Fact]
         public void LogsArgumentsWithSessionCookiesMasked()
         {
-            var r = Run(WebUtility.UrlEncode("onlyrepeater false aspxauth AUTHVALUE42 aspxsessionid SESSIONVALUE42"));
+            var r = Run(Link("onlyrepeater false aspxauth AUTHVALUE42 aspxsessionid SESSIONVALUE42"));
 
             Assert.Equal(0, r.ExitCode);
             Assert.Contains("onlyrepeater false aspxauth *** aspxsessionid ***", r.Log);
             Assert.DoesNotContain("AUTHVALUE42", r.Log);
             Assert.DoesNotContain("SESSIONVALUE42", r.Log);
+        }
+
+        [Fact]
+        public void PlainArgumentsStartTheViewerStraightAway()
+        {
+            var r = Run(VncDirect, "-password", "x");
+
+            Assert.Equal(0, r.ExitCode);
+            Assert.Equal(new[] { "vncviewer " + VncDirect + " -password x" }, r.ViewerCalls);
+        }
+
+        [Fact]
+        public void LinkFallsBackToRepeaterAfterOpeningSession()
+        {
+            using (var server = new SessionServer(HttpStatusCode.OK))
+            {
+                var r = Run(Link("direct " + closed + " repeater -proxy;" + VncServer + ";ID:7;-password;a~b aspxauth AUTH1 aspxsessionid SID1 startrepeatersessionurl " + server.Url));
+
+                Assert.Equal(new[] { "vncviewer -autocloseerrordialog " + closed, "vncviewer -proxy " + VncServer + " ID:7 -password a;b" }, r.ViewerCalls);
+                Assert.Equal(new[] { "GET AUTH1 SID1" }, server.Requests);
+            }
+        }
+
+        [Fact]
+        public void LinkStopsWhenDirectConnectionSucceeds()
+        {
+            using (var server = new SessionServer(HttpStatusCode.OK))
+            {
+                var r = Run(Link("direct " + VncDirect + " repeater -proxy;" + VncServer + ";ID:7 aspxauth A aspxsessionid S startrepeatersessionurl " + server.Url));
+
+                Assert.Equal(new[] { "vncviewer -autocloseerrordialog " + VncDirect }, r.ViewerCalls);
+                Assert.Empty(server.Requests);
+            }
+        }
+
+        [Fact]
+        public void OnlyRepeaterSkipsDirectConnection()
+        {
+            var r = Run(Link("direct " + VncDirect + " repeater -proxy;" + VncServer + ";ID:7 onlyrepeater true"));
+
+            Assert.Equal(new[] { "vncviewer -proxy " + VncServer + " ID:7" }, r.ViewerCalls);
+        }
+
+        [Fact]
+        public void FailedSessionRequestIsLoggedAndStartsNoRepeater()
+        {
+            using (var server = new SessionServer(HttpStatusCode.InternalServerError))
+            {
+                var r = Run(Link("direct " + closed + " repeater -proxy;" + VncServer + ";ID:7 aspxauth A aspxsessionid S startrepeatersessionurl " + server.Url));
+
+                Assert.Equal(0, r.ExitCode);
+                Assert.Equal(new[] { "vncviewer -autocloseerrordialog " + closed }, r.ViewerCalls);
+                Assert.Single(server.Requests);
+                Assert.Contains("WARN Failed to start vnc session", r.Log);
+            }
         }
     }
 }
