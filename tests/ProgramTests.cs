@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -19,6 +20,7 @@ namespace VncLauncher.Tests
         // A VNC server (or repeater) that takes connections, and a port where nothing listens.
         readonly TcpListener vnc = new TcpListener(IPAddress.Loopback, 0);
         readonly string closed = "127.0.0.1::" + FreePort();
+        readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 
         string VncServer => "127.0.0.1:" + ((IPEndPoint)vnc.LocalEndpoint).Port;
         string VncDirect => VncServer.Replace(":", "::");
@@ -31,6 +33,10 @@ namespace VncLauncher.Tests
         public void Dispose()
         {
             vnc.Stop();
+            if (Directory.Exists(temp))
+            {
+                Directory.Delete(temp, true);
+            }
         }
 
         class Result
@@ -83,7 +89,7 @@ namespace VncLauncher.Tests
         }
 
         // Starts the built program as its users do, and returns what this run added to the log.
-        static Result Run(params string[] args)
+        Result Run(params string[] args)
         {
             long logStart = File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
             var info = new ProcessStartInfo("mono", "VncLauncher.exe " + String.Join(" ", args))
@@ -93,6 +99,7 @@ namespace VncLauncher.Tests
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["APPDATA"] = temp;
             using (var p = Process.Start(info))
             using (var log = new FileStream(LogFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
             {
@@ -176,6 +183,66 @@ namespace VncLauncher.Tests
                 Assert.Equal(new[] { "vncviewer -autocloseerrordialog " + closed }, r.ViewerCalls);
                 Assert.Single(server.Requests);
                 Assert.Contains("WARN Failed to start vnc session", r.Log);
+            }
+        }
+
+        [Fact]
+        public void ConfigureAddsSrvncHandlerOnceToEachProfileFile()
+        {
+            string profiles = Path.Combine(temp, "Mozilla", "Firefox", "Profiles");
+            string file = Path.Combine(profiles, "default", "mimeTypes.rdf");
+            Directory.CreateDirectory(Path.Combine(profiles, "empty"));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "<RDF:RDF>\n  <RDF:Description RDF:about=\"urn:mimetypes\">\n  </RDF:Description>\n</RDF:RDF>\n");
+
+            Run("/configure");
+            Run("/configure");
+
+            string content = File.ReadAllText(file);
+            Assert.Single(Regex.Matches(content, "RDF:about=\"urn:scheme:handler:srvnc\""));
+            Assert.Single(Regex.Matches(content, "RDF:about=\"urn:scheme:srvnc\""));
+            Assert.True(content.IndexOf("urn:scheme:srvnc") < content.IndexOf("urn:mimetypes"));
+            Assert.False(File.Exists(Path.Combine(profiles, "empty", "mimeTypes.rdf")));
+        }
+
+        // A process named firefox: a copy of the system's sleep program.
+        Process StartFirefox()
+        {
+            string firefox = Path.Combine(temp, "firefox");
+            Directory.CreateDirectory(temp);
+            File.Copy("/bin/sleep", firefox);
+            return Process.Start(new ProcessStartInfo(firefox, "60") { UseShellExecute = false });
+        }
+
+        [Fact]
+        public void FindFirefoxAnswersWhetherItRuns()
+        {
+            Assert.Equal(0, Run("/findfirefox").ExitCode);
+            using (var firefox = StartFirefox())
+            {
+                Assert.Equal(1, Run("/findfirefox").ExitCode);
+                firefox.Kill();
+                firefox.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void StopFirefoxEndsIt()
+        {
+            using (var firefox = StartFirefox())
+            {
+                try
+                {
+                    Assert.Equal(0, Run("/stopfirefox").ExitCode);
+                    Assert.True(firefox.HasExited);
+                }
+                finally
+                {
+                    if (!firefox.HasExited)
+                    {
+                        firefox.Kill();
+                    }
+                }
             }
         }
     }
