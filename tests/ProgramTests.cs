@@ -21,6 +21,7 @@ namespace VncLauncher.Tests
         readonly TcpListener vnc = new TcpListener(IPAddress.Loopback, 0);
         readonly string closed = "127.0.0.1::" + FreePort();
         readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Process firefox;
 
         string VncServer => "127.0.0.1:" + ((IPEndPoint)vnc.LocalEndpoint).Port;
         string VncDirect => VncServer.Replace(":", "::");
@@ -33,6 +34,11 @@ namespace VncLauncher.Tests
         public void Dispose()
         {
             vnc.Stop();
+            if (firefox != null && !firefox.HasExited)
+            {
+                firefox.Kill();
+                firefox.WaitForExit();
+            }
             if (Directory.Exists(temp))
             {
                 Directory.Delete(temp, true);
@@ -206,44 +212,28 @@ namespace VncLauncher.Tests
         }
 
         // A process named firefox: a copy of the system's sleep program.
-        Process StartFirefox()
+        void StartFirefox()
         {
-            string firefox = Path.Combine(temp, "firefox");
+            string file = Path.Combine(temp, "firefox");
             Directory.CreateDirectory(temp);
-            File.Copy("/bin/sleep", firefox);
-            return Process.Start(new ProcessStartInfo(firefox, "60") { UseShellExecute = false });
+            File.Copy("/bin/sleep", file);
+            firefox = Process.Start(new ProcessStartInfo(file, "60") { UseShellExecute = false });
         }
 
         [Fact]
         public void FindFirefoxAnswersWhetherItRuns()
         {
             Assert.Equal(0, Run("/findfirefox").ExitCode);
-            using (var firefox = StartFirefox())
-            {
-                Assert.Equal(1, Run("/findfirefox").ExitCode);
-                firefox.Kill();
-                firefox.WaitForExit();
-            }
+            StartFirefox();
+            Assert.Equal(1, Run("/findfirefox").ExitCode);
         }
 
         [Fact]
         public void StopFirefoxEndsIt()
         {
-            using (var firefox = StartFirefox())
-            {
-                try
-                {
-                    Assert.Equal(0, Run("/stopfirefox").ExitCode);
-                    Assert.True(firefox.HasExited);
-                }
-                finally
-                {
-                    if (!firefox.HasExited)
-                    {
-                        firefox.Kill();
-                    }
-                }
-            }
+            StartFirefox();
+            Assert.Equal(0, Run("/stopfirefox").ExitCode);
+            Assert.True(firefox.HasExited);
         }
     }
 }
