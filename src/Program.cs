@@ -120,6 +120,7 @@ namespace VncLauncher
 
                         var resp = (HttpWebResponse)req.GetResponse();
                         Log.Info("Response: {0}", resp.StatusCode);
+                        resp.Close();
                         
                         System.Threading.Thread.Sleep(1000);
                     }
