@@ -220,9 +220,9 @@ namespace VncLauncher
         static Process StartVncClient(string vncArgs, bool autoClose)
         {
             string args = (autoClose ? "-autocloseerrordialog " : "") + vncArgs;
-            string vncuri = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "vncviewer.exe");
-            Log.Info("Starting " + vncuri + " " + args);
-            return Process.Start(new ProcessStartInfo(vncuri, args));
+            string vncViewerPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "vncviewer.exe");
+            Log.Info("Starting " + vncViewerPath + " " + args);
+            return Process.Start(new ProcessStartInfo(vncViewerPath, args));
         }
 
         public static bool TryAddCookie(this WebRequest webRequest, Uri target, Cookie cookie)
